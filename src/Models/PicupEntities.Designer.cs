@@ -11,9 +11,9 @@
 namespace PicApp1.Models
 {
     using System;
-    using System.Data.EntityClient;
-    using System.Data.Objects;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.EntityClient;
+    using System.Data.Entity.Core.Objects;
+    using System.Data.Entity.Core.Objects.DataClasses;
 
 
     public class PicupEntities : ObjectContext

@@ -11,8 +11,8 @@
 namespace PicApp1.Models
 {
 	using System;
-	using System.Data.Objects;
-	using System.Data.EntityClient;
+	using System.Data.Entity.Core.Objects;
+	using System.Data.Entity.Core.EntityClient;
 	using System.ComponentModel;
 	using System.Xml.Serialization;
 	using System.Runtime.Serialization;

@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using PicApp1.Models;
 
 namespace PicApp1

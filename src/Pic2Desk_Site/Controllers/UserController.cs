@@ -4,7 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using PicApp1.Models;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using PicAround.Json;
 using System.Diagnostics;
 

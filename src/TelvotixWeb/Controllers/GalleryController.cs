@@ -3,7 +3,6 @@ using System.Linq;
 using System.Web.Mvc;
 using PicApp1.Models;
 using System.Diagnostics;
-using DotNetOpenAuth.OpenId.RelyingParty;
 using System.Text;
 using PicApp1.Models.SqlHelpers;
 using System.Data.SqlTypes;
