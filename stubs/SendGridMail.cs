@@ -29,8 +29,10 @@ namespace SendGridMail
 namespace SendGridMail.Transport
 {
     using System;
+    using System.Configuration;
     using System.IO;
     using System.Net;
+    using System.Net.Configuration;
     using System.Net.Mail;
 
     public class SMTP
@@ -57,9 +59,12 @@ namespace SendGridMail.Transport
             using (var client = new SmtpClient(_host, _port) { Credentials = _credentials })
             {
                 message.To.ForEach(mail.To.Add);
-                if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                // Mono's SmtpClient does not read the delivery method of the mail settings: take it from them here.
+                var settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
                 {
-                    client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, client.PickupDirectoryLocation);
+                    client.DeliveryMethod = settings.DeliveryMethod;
+                    client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
                 }
                 client.Send(mail);
             }

@@ -92,10 +92,13 @@ namespace PicUp.Controllers
                     {
                         System.Diagnostics.Trace.TraceInformation("============= fileName != null================" + Environment.NewLine);
 
-                        var orginalImage = new Bitmap(file.InputStream);
+                        var uploadPath = Path.GetTempFileName(); // Mono's System.Drawing reads the EXIF orientation only from a file
+                        file.SaveAs(uploadPath);
+                        var orginalImage = new Bitmap(uploadPath);
 
                         //image rotation - if the picture is rotated - we want to get the orginal rotated bitmap
                         var orginalImageStream = RotateImage(orginalImage);
+                        System.IO.File.Delete(uploadPath);
                         System.Diagnostics.Trace.TraceInformation(string.Concat("============= Rotate image before save - OK ================" + Environment.NewLine));
 
 
