@@ -4,19 +4,59 @@
 
 namespace Stubs
 {
+    using System;
     using System.Data;
     using System.Data.Common;
     using System.Data.Entity.Core.Common;
     using System.Data.Entity.Core.Common.CommandTrees;
+    using System.Data.Entity.Infrastructure;
+    using System.Data.Entity.Infrastructure.DependencyResolution;
     using System.Data.Entity.SqlServer;
     using System.Data.SqlClient;
     using System.Linq;
     using System.Text.RegularExpressions;
+    using System.Threading;
+    using System.Threading.Tasks;
     using Npgsql;
 
     public sealed class SqlServerOnPostgres : DbProviderServices
     {
         public static readonly SqlServerOnPostgres Instance = new SqlServerOnPostgres();
+
+        private SqlServerOnPostgres()
+        {
+            AddDependencyResolver(new ExecutionStrategyResolver<BufferingExecutionStrategy>("Npgsql", null, () => new BufferingExecutionStrategy()));
+        }
+
+        // SQL Server lets a query run while another one's reader is open (MARS); PostgreSQL does not. A strategy that
+        // says it retries makes EF read each result whole before it hands it on, which frees the connection.
+        private sealed class BufferingExecutionStrategy : IDbExecutionStrategy
+        {
+            public bool RetriesOnFailure
+            {
+                get { return true; }
+            }
+
+            public void Execute(Action operation)
+            {
+                operation();
+            }
+
+            public TResult Execute<TResult>(Func<TResult> operation)
+            {
+                return operation();
+            }
+
+            public Task ExecuteAsync(Func<Task> operation, CancellationToken cancellationToken)
+            {
+                return operation();
+            }
+
+            public Task<TResult> ExecuteAsync<TResult>(Func<Task<TResult>> operation, CancellationToken cancellationToken)
+            {
+                return operation();
+            }
+        }
 
         protected override string GetDbProviderManifestToken(DbConnection connection)
         {

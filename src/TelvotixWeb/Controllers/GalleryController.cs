@@ -53,7 +53,7 @@ namespace PicApp1.Controllers
 
             //get the list of users
             IQueryable<Pic> queryUsers = db.Pics.Where(p => p.EventId_FK == eventId);
-            var users = queryUsers.Select(p => new User { UserId = p.UserId }).Distinct().ToList();
+            var users = queryUsers.Select(p => p.UserId).Distinct().ToList().Select(id => new User { UserId = id }).ToList();
 
             //get event name
             ViewBag.EventName = d.EventName;
@@ -137,7 +137,7 @@ namespace PicApp1.Controllers
 
             //query all the userid of this album
             IQueryable<Pic> queryUsers = db.Pics.Where(p => p.EventId_FK == eventId);
-            var users = queryUsers.Select(p => new User { UserId = p.UserId }).Distinct().ToList();
+            var users = queryUsers.Select(p => p.UserId).Distinct().ToList().Select(id => new User { UserId = id }).ToList();
 
             //get the location
             var query = 

@@ -61,7 +61,7 @@ namespace PicApp1.Controllers
         { 
             if (Request.QueryString["access_token"] != null)
             {
-                string url1 = "https://www.googleapis.com/oauth2/v1/userinfo?access_token=" + Request.QueryString["access_token"].ToString();
+                string url1 = System.Configuration.ConfigurationSettings.AppSettings["google_UserinfoUrl"] + Request.QueryString["access_token"].ToString();
                 WebClient wc = new WebClient();
                 Stream ds = wc.OpenRead(url1);
                 string strResponse;
