@@ -12,6 +12,7 @@ namespace Microsoft.WindowsAzure.StorageClient
     public class TableTraceListener : TraceListener
     {
         private readonly string _settingName;
+        private TableServiceContext _table;
 
         public TableTraceListener(string settingName)
         {
@@ -26,8 +27,11 @@ namespace Microsoft.WindowsAzure.StorageClient
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
         {
             var now = DateTime.UtcNow;
-            var account = CloudStorageAccount.Parse(ConfigurationManager.AppSettings[_settingName]);
-            account.CreateCloudTableClient().GetDataServiceContext().AddRow("WAWSAppLogTable", new
+            if (_table == null)
+            {
+                _table = CloudStorageAccount.Parse(ConfigurationManager.AppSettings[_settingName]).CreateCloudTableClient().GetDataServiceContext();
+            }
+            _table.AddRow("WAWSAppLogTable", new
             {
                 PartitionKey = now.ToString("yyyyMMddHH"),
                 RowKey = now.Ticks.ToString("d19") + Guid.NewGuid().ToString("N"),
