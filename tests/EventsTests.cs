@@ -3,7 +3,10 @@
 namespace Tests
 {
     using System;
+    using System.IO;
     using System.Linq;
+    using System.Runtime.Serialization;
+    using PicApp1.Models;
     using Xunit;
 
     public class EventsTests
@@ -64,6 +67,21 @@ namespace Tests
             var name = Site.Unique("Concert");
             var id = Site.CreateEvent(name, 6, 6);
             Assert.Contains(((object[])Site.Json(Site.Post("Events/GetAllEvents"))).Cast<dynamic>(), e => e["EventId"] == id && e["EventName"] == name);
+        }
+
+        [Fact]
+        public void AnEventSentAndReceived_KeepsItsState_AndTracksThePicturesAddedToIt()
+        {
+            var serializer = new DataContractSerializer(typeof(Event));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, new Event { EventName = "Sent" });
+            stream.Position = 0;
+            var received = (Event)serializer.ReadObject(stream);
+
+            Assert.Equal(ObjectState.Added, received.ChangeTracker.State);
+            var picture = new Pic();
+            received.StartTracking().Pics.Add(picture);
+            Assert.Same(received, picture.Event);
         }
     }
 }

@@ -19,14 +19,15 @@ namespace Tests
         [Fact]
         public void Log_MailsTheReportToTheDeveloper_AndErrorsAndTopLogsShowIt()
         {
-            var stackTrace = Site.Unique("NullPointerException");
+            var stackTrace = Site.Unique("NullPointerException at Album.<init>");
             Assert.Equal("OK", CrashReport(stackTrace));
 
             var mail = Directory.GetFiles(MailFolder, "*.eml").Select(File.ReadAllText).Single(m => m.Contains(stackTrace));
             Assert.Contains("To: developer@mailer.example", mail);
             Assert.Contains("ANDROID_VERSION: 13 BRAND:Pixel DEVICE_ID: d-1 STACK_TRACE:" + stackTrace + " LOGCAT:logcat USER_EMAIL:user@mail.example BUILD: b-7 CUSTOM_DATA: custom", mail);
-            Assert.Contains(stackTrace.Replace(" ", "<br>"), Site.Get("Logs/Errors"));
-            Assert.Contains(stackTrace, Site.Get("Logs/TopLogs"));
+            var shown = stackTrace.Replace("<", "&lt;").Replace(">", "&gt;");
+            Assert.Contains(shown.Replace(" ", "<br>"), Site.Get("Logs/Errors"));
+            Assert.Contains(shown, Site.Get("Logs/TopLogs"));
         }
 
         [Fact]

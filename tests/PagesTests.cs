@@ -28,6 +28,7 @@ namespace Tests
             var bob = Site.Get("?access_token=bob");
             Assert.Contains("Signed in as Alice Tester (alice@gmail.example, Google id 10", alice);
             Assert.Contains("Signed in as Bob Tester (bob@gmail.example, Google id 10", bob);
+            Assert.Contains("Signed in as David Tester (david@gmail.example, Google id 10", Site.Get("?access_token=david"));
         }
 
         [Fact]

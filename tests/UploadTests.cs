@@ -66,6 +66,16 @@ namespace Tests
         }
 
         [Fact]
+        public void UploadFile_OfAFileThatIsNoImage_FailsAndStoresNothing()
+        {
+            var pictures = Site.Scalar("SELECT count(*) FROM dbo.\"Pics\"");
+            var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.StringContent("1"), "eventid" } };
+            form.Add(new System.Net.Http.ByteArrayContent(new byte[] { 1, 2, 3 }), "file", "photo.jpg");
+            Assert.Equal(500, (int)Site.Send("Upload/UploadFile", form).StatusCode);
+            Assert.Equal(pictures, Site.Scalar("SELECT count(*) FROM dbo.\"Pics\""));
+        }
+
+        [Fact]
         public void List_LinksEveryStoredBlob_AndEachLinkOpensItsImage()
         {
             var eventId = Site.CreateEvent(Site.Unique("Listed"), 1, 2);

@@ -25,12 +25,14 @@ namespace Tests
         public void Profile_ShowsTheUsersEventsGroupedByLocation()
         {
             var userId = (DateTime.UtcNow.Ticks + 3).ToString();
-            string place = Site.Unique("City"), name = Site.Unique("Festival");
+            string place = Site.Unique("City"), name = Site.Unique("Festival"), second = Site.Unique("Fair");
             Site.Upload(Site.CreateEvent(name, 1, 1, place), userId, 40, 30);
+            Site.Upload(Site.CreateEvent(second, 1, 1, place), userId, 40, 30);
 
             var page = Site.Get("User/Profile?userID=" + userId);
-            Assert.Contains("<h2>" + place + "</h2>", page);
+            Assert.Single(page.Split(new[] { "<h2>" + place + "</h2>" }, StringSplitOptions.None).Skip(1));
             Assert.Contains(name + "</a>", page);
+            Assert.Contains(second + "</a>", page);
         }
     }
 }

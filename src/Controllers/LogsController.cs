@@ -3,6 +3,7 @@ namespace PicApp1.Controllers
     using System;
     using System.Linq;
     using System.Text;
+    using System.Web;
     using PicApp1.Models;
     using System.Data.Services.Client;
     using Microsoft.WindowsAzure.StorageClient;
@@ -72,7 +73,7 @@ namespace PicApp1.Controllers
             var sb = new StringBuilder();
             foreach (var l in list)
             {
-                sb.AppendLine("<p>" + "<b>" + l.Timestamp + "</b>" + " : " + l.Message + "</p>");
+                sb.AppendLine("<p>" + "<b>" + l.Timestamp + "</b>" + " : " + HttpUtility.HtmlEncode(l.Message) + "</p>");
                 sb.AppendLine("<hr><br>");
             }
             return sb.ToString();
@@ -89,7 +90,7 @@ namespace PicApp1.Controllers
             var list50 = query.ToList().OrderByDescending(r => r.Timestamp);
             foreach (var l in query)
             {
-                sb.AppendLine("<p>" + l.Timestamp + ":    " + l.Message.Replace(" ", "<br>") + "</p>");
+                sb.AppendLine("<p>" + l.Timestamp + ":    " + HttpUtility.HtmlEncode(l.Message).Replace(" ", "<br>") + "</p>");
                 sb.AppendLine("<hr><br>");
             }
             return sb.ToString();
@@ -106,7 +107,7 @@ namespace PicApp1.Controllers
             var list50 = query.ToList().OrderByDescending(r => r.Timestamp);
             foreach (var l in query)
             {
-                sb.AppendLine("<p>" + l.Timestamp + ":    " + l.Message.Replace(" ", "<br>") + "</p>");
+                sb.AppendLine("<p>" + l.Timestamp + ":    " + HttpUtility.HtmlEncode(l.Message).Replace(" ", "<br>") + "</p>");
                 sb.AppendLine("<hr><br>");
             }
             return sb.ToString();

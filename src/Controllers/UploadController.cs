@@ -238,6 +238,7 @@ namespace PicUp.Controllers
             {
                 System.Diagnostics.Trace.TraceInformation("============ ERROR UPLOADING  ===================" + Environment.NewLine);
                 System.Diagnostics.Trace.TraceInformation(ex.ToString());
+                return new HttpStatusCodeResult(500);
             }
 
             return RedirectToAction("Index", "Home");

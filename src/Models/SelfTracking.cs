@@ -44,10 +44,11 @@ namespace PicApp1.Models
     {
         private ObjectState _objectState = ObjectState.Added;
         private bool _changeTrackingEnabled;
-        private readonly Dictionary<string, object> _originalValues = new Dictionary<string, object>();
-        private readonly Dictionary<string, object> _extendedProperties = new Dictionary<string, object>();
-        private readonly Dictionary<string, List<object>> _addedToCollections = new Dictionary<string, List<object>>();
-        private readonly Dictionary<string, List<object>> _removedFromCollections = new Dictionary<string, List<object>>();
+        private bool _isDeserializing;
+        private Dictionary<string, object> _originalValues = new Dictionary<string, object>();
+        private Dictionary<string, object> _extendedProperties = new Dictionary<string, object>();
+        private Dictionary<string, List<object>> _addedToCollections = new Dictionary<string, List<object>>();
+        private Dictionary<string, List<object>> _removedFromCollections = new Dictionary<string, List<object>>();
 
         public event EventHandler<ObjectStateChangingEventArgs> ObjectStateChanging;
 
@@ -64,7 +65,7 @@ namespace PicApp1.Models
             get { return _objectState; }
             set
             {
-                if (_changeTrackingEnabled)
+                if (_isDeserializing || _changeTrackingEnabled)
                 {
                     if (ObjectStateChanging != null)
                     {
@@ -86,6 +87,23 @@ namespace PicApp1.Models
         public Dictionary<string, object> ExtendedProperties
         {
             get { return _extendedProperties; }
+        }
+
+        // The serializer runs no field initializers, so the collections are made here, and the sent State is kept.
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            _isDeserializing = true;
+            _originalValues = new Dictionary<string, object>();
+            _extendedProperties = new Dictionary<string, object>();
+            _addedToCollections = new Dictionary<string, List<object>>();
+            _removedFromCollections = new Dictionary<string, List<object>>();
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            _isDeserializing = false;
         }
 
         public void RecordOriginalValue(string propertyName, object value)

@@ -149,6 +149,17 @@ class EventsComparer : IEqualityComparer<EventsResult>
 public class EventKey
 {
     public string LocationName { get; set; }
+
+    public override bool Equals(object obj)
+    {
+        var other = obj as EventKey;
+        return other != null && other.LocationName == LocationName;
+    }
+
+    public override int GetHashCode()
+    {
+        return LocationName == null ? 0 : LocationName.GetHashCode();
+    }
 }
 
 /// <summary>

@@ -69,26 +69,11 @@ namespace PicApp1.Controllers
                 {
                     strResponse = sr.ReadToEnd();
                 }
-                strResponse = strResponse.Replace("id", "");
-                strResponse = strResponse.Replace("email", "");
-                strResponse = strResponse.Replace("given_name", "");
-                strResponse = strResponse.Replace("family_name", "");
-                strResponse = strResponse.Replace("link", "");
-                strResponse = strResponse.Replace("picture", "");
-                strResponse = strResponse.Replace("gender", "");
-                strResponse = strResponse.Replace("locale", "");
-                strResponse = strResponse.Replace(":", "");
-                strResponse = strResponse.Replace("\"", "");
-                strResponse = strResponse.Replace("name", "");
-                strResponse = strResponse.Replace("{", "");
-                strResponse = strResponse.Replace("}", "");
-                Array str = strResponse.Split(",".ToCharArray());
-                for (int i = 0; i < str.Length; i++)
-                    str.SetValue(str.GetValue(i).ToString().Trim(), i);
-                ViewBag.Email_address = str.GetValue(1).ToString();
-                ViewBag.Google_ID = str.GetValue(0).ToString();
-                ViewBag.firstName = str.GetValue(4).ToString();
-                ViewBag.LastName = str.GetValue(5).ToString();
+                var userinfo = Newtonsoft.Json.Linq.JObject.Parse(strResponse);
+                ViewBag.Email_address = (string)userinfo["email"];
+                ViewBag.Google_ID = (string)userinfo["id"];
+                ViewBag.firstName = (string)userinfo["given_name"];
+                ViewBag.LastName = (string)userinfo["family_name"];
             }
         }
 
