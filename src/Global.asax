@@ -1,1 +1,1 @@
-<%@ Application Codebehind="Pic2Desk_Site/Global.asax.cs" Inherits="PicApp1.MvcApplication" Language="C#" %>
+<%@ Application Codebehind="Global.asax.cs" Inherits="PicApp1.MvcApplication" Language="C#" %>
