@@ -8,7 +8,7 @@ using System.Data.Entity.Core.Objects;
 using System.Collections.Generic;
 using PicApp1;
 using DataAccess;
-using PicAround.Json;
+using Newtonsoft.Json;
 using System.Diagnostics;
 using PicApp1.Models.SqlHelpers;
 
@@ -163,7 +163,7 @@ namespace PicApp1.Controllers
             using (PicupEntities db = new PicupEntities())
             {
                 var J = db.Events.Where(e => e.EventName.Contains(str)).ToList<Event>();
-                return NewToneWrapper.SerializeObject(J);
+                return JsonConvert.SerializeObject(J);
             }
         }
 

@@ -101,7 +101,7 @@ namespace PicApp1.Controllers
                            join e in mdata.Events on p.EventId_FK equals e.EventId
                            select new { Link = p.Link, ThumbLink = p.ThumbLink });
 
-                result = PicAround.Json.NewToneWrapper.SerializeObject(all);
+                result = Newtonsoft.Json.JsonConvert.SerializeObject(all);
             }
             return result;
         }

@@ -5,7 +5,7 @@ using System.Web;
 using System.Web.Mvc;
 using PicApp1.Models;
 using System.Data.Entity.Core.Objects;
-using PicAround.Json;
+using Newtonsoft.Json;
 using System.Diagnostics;
 
 namespace PicApp1.Controllers
@@ -105,7 +105,7 @@ namespace PicApp1.Controllers
                 // latest events first
                 userEvents.Reverse();
 
-                response = NewToneWrapper.SerializeObject(userEvents);
+                response = JsonConvert.SerializeObject(userEvents);
             }
 
             return response;

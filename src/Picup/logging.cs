@@ -1,6 +1,6 @@
 using System;
 using System.Web;
-using PicAround.Json;
+using Newtonsoft.Json;
 using Microsoft.WindowsAzure.StorageClient;
 using Microsoft.WindowsAzure;
 
