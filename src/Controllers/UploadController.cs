@@ -99,7 +99,7 @@ namespace PicUp.Controllers
                         //image rotation - if the picture is rotated - we want to get the orginal rotated bitmap
                         var orginalImageStream = RotateImage(orginalImage);
                         System.IO.File.Delete(uploadPath);
-                        System.Diagnostics.Trace.TraceInformation(string.Concat("============= Rotate image before save - OK ================" + Environment.NewLine));
+                        System.Diagnostics.Trace.TraceInformation("============= Rotate image before save - OK ================" + Environment.NewLine);
 
 
                         var uniqueBlobName = Guid.NewGuid().ToString();
@@ -110,10 +110,10 @@ namespace PicUp.Controllers
                         blob.Properties.ContentType = file.ContentType;
 
                         var streamOrginalBitmap = Bitmap.FromStream(orginalImageStream);
-                        var streamOrginalBitmap2 = ToStream(streamOrginalBitmap, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        var orginalBitmapStream = ToStream(streamOrginalBitmap, System.Drawing.Imaging.ImageFormat.Jpeg);
 
-                        blob.UploadFromStream(streamOrginalBitmap2);
-                        System.Diagnostics.Trace.TraceInformation(string.Concat("============= Big (Org size) image save - OK ================" + Environment.NewLine));
+                        blob.UploadFromStream(orginalBitmapStream);
+                        System.Diagnostics.Trace.TraceInformation("============= Big (Org size) image save - OK ================" + Environment.NewLine);
 
 
                         System.Diagnostics.Trace.TraceInformation("file saved");
@@ -129,7 +129,7 @@ namespace PicUp.Controllers
 
 
                         blobsmall.UploadFromStream(smallBitmapStream);
-                        System.Diagnostics.Trace.TraceInformation(string.Concat("============= Small image save - OK ================" + Environment.NewLine));
+                        System.Diagnostics.Trace.TraceInformation("============= Small image save - OK ================" + Environment.NewLine);
 
                         //! create mid version      
                         var midBitmap = Omu.Drawing.Imager.Resize(streamOrginalBitmap, 800, 800, true);
@@ -141,7 +141,7 @@ namespace PicUp.Controllers
                         var midBitmapStream = ToStream(midBitmap, System.Drawing.Imaging.ImageFormat.Jpeg);
 
                         blobMid.UploadFromStream(midBitmapStream);
-                        System.Diagnostics.Trace.TraceInformation(string.Concat("============= Mid image save - OK ================" + Environment.NewLine));
+                        System.Diagnostics.Trace.TraceInformation("============= Mid image save - OK ================" + Environment.NewLine);
 
 
                         var entities = new PicApp1.Models.PicupEntities();
@@ -149,19 +149,19 @@ namespace PicUp.Controllers
                         try
                         {
                             // Save pic to DB and id 
-                            var db = new Pic();
-                            db.DateTaken = DateTime.Now;
-                            db.Description = "test";
+                            var pic = new Pic();
+                            pic.DateTaken = DateTime.Now;
+                            pic.Description = "test";
 
-                            int eUD = 0;
-                            int.TryParse(eventid, out eUD);
+                            int eventIdInt = 0;
+                            int.TryParse(eventid, out eventIdInt);
 
-                            db.EventId_FK = eUD;
+                            pic.EventId_FK = eventIdInt;
 
 
-                            db.ThumbLink = uniqueBlobNamesmall;
-                            db.MidQLink = uniqueBlobNameMid;
-                            db.Link = blobAddressUri;
+                            pic.ThumbLink = uniqueBlobNamesmall;
+                            pic.MidQLink = uniqueBlobNameMid;
+                            pic.Link = blobAddressUri;
 
                             System.Diagnostics.Trace.TraceInformation(string.Format("uniqueBlobNamesmall={0}", uniqueBlobNamesmall));
                             System.Diagnostics.Trace.TraceInformation(string.Format("uniqueBlobNameMid={0}", uniqueBlobNameMid));
@@ -185,8 +185,8 @@ namespace PicUp.Controllers
                             Int64.TryParse(userid, out userIdInt);
                             if (userIdInt != 0)
                             {
-                                string idp = userIdInt.ToString();
-                                if (entities.Users.Where(u => u.FacebookId != null && u.FacebookId == idp).Count() == 0)
+                                string facebookId = userIdInt.ToString();
+                                if (entities.Users.Where(u => u.FacebookId != null && u.FacebookId == facebookId).Count() == 0)
                                 {
                                     System.Diagnostics.Trace.TraceInformation(string.Format("Adding new user to DB with userid={0}", userIdInt));
 
@@ -202,8 +202,8 @@ namespace PicUp.Controllers
                             }
                             #endregion
 
-                            db.UserId_FK = userIdInt;
-                            db.UserId = userid;
+                            pic.UserId_FK = userIdInt;
+                            pic.UserId = userid;
 
                             var sqlGPSvar = new SqlConverter.LatLong();
                             if (latBig != 404 && lonBig != 404)
@@ -211,13 +211,13 @@ namespace PicUp.Controllers
                                 sqlGPSvar = new SqlConverter.LatLong() { Lat = latBig, Long = lonBig };
                             }
 
-                            db.GpsLocation_Bin = sqlGPSvar.ToSqlBytes();
-                            db.Altitude = altBig;
-                            db.Heading = headingBig;
+                            pic.GpsLocation_Bin = sqlGPSvar.ToSqlBytes();
+                            pic.Altitude = altBig;
+                            pic.Heading = headingBig;
 
-                            db.Description = place;
+                            pic.Description = place;
 
-                            entities.Pics.AddObject(db);
+                            entities.Pics.AddObject(pic);
                             entities.SaveChanges();
 
                             System.Diagnostics.Trace.TraceInformation("============ DONE SaveChanges ok - saved to DB  ===================" + Environment.NewLine);
@@ -249,10 +249,8 @@ namespace PicUp.Controllers
             var resultSegment =
                 _container.ListBlobs(new BlobRequestOptions() { UseFlatBlobListing = true, BlobListingDetails = BlobListingDetails.All });
 
-            var blbs = resultSegment;
-
             var sb = new StringBuilder();
-            foreach (var blb in blbs)
+            foreach (var blb in resultSegment)
             {
                 sb.AppendLine("<a href='" + blb.Uri + "'>" + blb.Uri + "</a></br>");
             }
@@ -260,10 +258,10 @@ namespace PicUp.Controllers
             return sb.ToString();
         }
 
-        public static Stream ToStream(Image image, System.Drawing.Imaging.ImageFormat formaw)
+        public static Stream ToStream(Image image, System.Drawing.Imaging.ImageFormat format)
         {
             var stream = new MemoryStream();
-            image.Save(stream, formaw);
+            image.Save(stream, format);
             stream.Position = 0;
             return stream;
         }
