@@ -27,18 +27,17 @@ namespace PicApp1.Controllers
         {
             //get event name
             var db = new PicupEntities();
-            var d = db.Events.FirstOrDefault(e => e.EventId == eventId);
-            ViewBag.EventName = d.EventName;
+            var albumEvent = db.Events.FirstOrDefault(e => e.EventId == eventId);
+            ViewBag.EventName = albumEvent.EventName;
 
             //get first image, if no first image default image
-            var f = db.Pics.Where(e => e.EventId_FK == eventId).FirstOrDefault();
+            var firstPic = db.Pics.Where(e => e.EventId_FK == eventId).FirstOrDefault();
             string imageurlm = "http://www.sharedalbums.example/content/icon.png";
-            if (f != null)
+            if (firstPic != null)
             {
-                 imageurlm = f.MidQLink;
+                 imageurlm = firstPic.MidQLink;
             }
-            string url = "http://storage.sharedalbums.example/" + imageurlm;
-            ViewBag.Imageurl = url;
+            ViewBag.Imageurl = "http://storage.sharedalbums.example/" + imageurlm;
 
             ViewBag.URL = "http://web.sharedalbums.example/Gallery/GalleryOpenImageApi?eventId=" + eventId + "&imageurl=" + imageurlm;
             
@@ -56,7 +55,7 @@ namespace PicApp1.Controllers
             var users = queryUsers.Select(p => p.UserId).Distinct().ToList().Select(id => new User { UserId = id }).ToList();
 
             //get event name
-            ViewBag.EventName = d.EventName;
+            ViewBag.EventName = albumEvent.EventName;
             return View("Index", users);
 
         }
@@ -69,11 +68,11 @@ namespace PicApp1.Controllers
             //if in the lookup is done by eventid
             if (string.IsNullOrEmpty(imageurl))
             {
-                var f = db.Pics.Where(e => e.EventId_FK == eventId).FirstOrDefault();
+                var firstPic = db.Pics.Where(e => e.EventId_FK == eventId).FirstOrDefault();
                 imageurl = "http://www.sharedalbums.example/content/icon.png";
-                if (f != null)
+                if (firstPic != null)
                 {
-                     imageurl = f.MidQLink;
+                     imageurl = firstPic.MidQLink;
                 }
             }
 
@@ -88,13 +87,13 @@ namespace PicApp1.Controllers
             ViewBag.Imageurl = imageurl;
 
             //get imageurl and event name we will need it for the facebook share and build the open graph headers
-            var a = db.Events.FirstOrDefault(e => e.EventId == eventId);
-            ViewBag.EventName = a.EventName;
+            var albumEvent = db.Events.FirstOrDefault(e => e.EventId == eventId);
+            ViewBag.EventName = albumEvent.EventName;
             string urlthumb = "http://storage.sharedalbums.example/uploadedimages/" + imageurl;
 
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("<meta property='og:url' content='" + System.Web.HttpUtility.HtmlAttributeEncode("http://web.sharedalbums.example/Gallery/GalleryOpenImageApi?eventId=" + eventId + "&imageurl=" + imageurl) + "'>");
-            sb.AppendLine("<meta property='og:title' content='" + System.Web.HttpUtility.HtmlAttributeEncode(a.EventName) + "'>");
+            sb.AppendLine("<meta property='og:title' content='" + System.Web.HttpUtility.HtmlAttributeEncode(albumEvent.EventName) + "'>");
             sb.AppendLine("<meta property='og:description' content=' Location Based Shared Albums'>");
             sb.AppendLine("<meta property='og:image' content='" + System.Web.HttpUtility.HtmlAttributeEncode(urlthumb) + "'>");
             sb.AppendLine("<meta property='og:site_name' content='TelvoTix - Location Based Shared Albums'>");
@@ -110,18 +109,16 @@ namespace PicApp1.Controllers
             //if in the lookup is done by eventid
             if (string.IsNullOrEmpty(imageurl))
             {
-                var f = db.Pics.Where(e => e.EventId_FK == eventId).FirstOrDefault();
+                var firstPic = db.Pics.Where(e => e.EventId_FK == eventId).FirstOrDefault();
                 imageurl = "http://www.sharedalbums.example/content/icon.png";
-                if (f != null)
+                if (firstPic != null)
                 {
-                    imageurl = f.ThumbLink;
+                    imageurl = firstPic.ThumbLink;
                 }
             }
 
-            string message = string.Format("eventId={0} imageurl={1}", eventId, imageurl);
-
-            var a = db.Events.FirstOrDefault(e => e.EventId == eventId);
-            ViewBag.EventName = a.EventName;
+            var albumEvent = db.Events.FirstOrDefault(e => e.EventId == eventId);
+            ViewBag.EventName = albumEvent.EventName;
 
             ViewBag.ShowFullGallery = "False";  //this will go in and load one image and n
             ViewBag.GalleryOpenImageApi = "True";
@@ -146,15 +143,15 @@ namespace PicApp1.Controllers
                 where e.EventId == eventId
                 select l;
 
-            var l1 = query.FirstOrDefault();
-            if (l1 != null)
+            var location = query.FirstOrDefault();
+            if (location != null)
             {
                 try
                 {
                     //send it as another viewbag
-                    SqlConverter.LatLong s = SqlConverter.LatLong.FromSqlBytes(l1.GpsLocation_Bin);
-                    ViewBag.LocationLat = s.Lat;
-                    ViewBag.LocationLon = s.Long;
+                    SqlConverter.LatLong latLong = SqlConverter.LatLong.FromSqlBytes(location.GpsLocation_Bin);
+                    ViewBag.LocationLat = latLong.Lat;
+                    ViewBag.LocationLon = latLong.Long;
                 }
                 catch (Exception ex)
                 {
