@@ -162,8 +162,8 @@ namespace PicApp1.Controllers
 
             using (PicupEntities db = new PicupEntities())
             {
-                var J = db.Events.Where(e => e.EventName.Contains(str)).ToList<Event>();
-                return JsonConvert.SerializeObject(J);
+                var events = db.Events.Where(e => e.EventName.Contains(str)).ToList<Event>();
+                return JsonConvert.SerializeObject(events);
             }
         }
 
@@ -281,7 +281,6 @@ namespace PicApp1.Controllers
                 try
                 {
                     objFacebookUser.link = String.Format("https://graph.facebook.com/{0}/picture", userId);
-                    String s = String.Format("id: {0} username: {1} link:{2}", objFacebookUser.id, objFacebookUser.name, objFacebookUser.link);
                 }
                 catch (Exception)
                 {

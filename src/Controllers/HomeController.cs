@@ -61,9 +61,9 @@ namespace PicApp1.Controllers
         { 
             if (Request.QueryString["access_token"] != null)
             {
-                string url1 = System.Configuration.ConfigurationSettings.AppSettings["google_UserinfoUrl"] + Request.QueryString["access_token"].ToString();
+                string userinfoUrl = System.Configuration.ConfigurationSettings.AppSettings["google_UserinfoUrl"] + Request.QueryString["access_token"];
                 WebClient wc = new WebClient();
-                Stream ds = wc.OpenRead(url1);
+                Stream ds = wc.OpenRead(userinfoUrl);
                 string strResponse;
                 using (StreamReader sr = new StreamReader(ds))
                 {
@@ -132,7 +132,6 @@ namespace PicApp1.Controllers
             using (PicupEntities mdata = new PicupEntities())
             {
                 Events ev = new Events();
-                List<Pic> pictures = new List<Pic>();
                 // we gonna take 10 events
                 var q = (from e in mdata.Events.Take(10)
                          join l in mdata.Locations on e.LocationId_FK equals l.LocationId
@@ -163,7 +162,6 @@ namespace PicApp1.Controllers
             using (PicupEntities mdata = new PicupEntities())
             {
                 Events ev = new Events();
-                List<Pic> pictures = new List<Pic>();
 
                 var q = (from e in mdata.Events
                          join l in mdata.Locations on e.LocationId_FK equals l.LocationId

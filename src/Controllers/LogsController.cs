@@ -61,7 +61,6 @@ namespace PicApp1.Controllers
             var sixhourago = now.AddHours(-6);
             var sixhourago_UTC = sixhourago.ToUniversalTime();
             string datekey1 = sixhourago_UTC.Year.ToString() + sixhourago_UTC.Month.ToString().PadLeft(2, '0') + sixhourago_UTC.Day.ToString().PadLeft(2, '0') + sixhourago_UTC.Hour.ToString().PadLeft(2, '0');
-            var now2 = DateTime.Now.AddDays(-1);
 
             string connectionstring = CloudConfigurationManager.GetSetting("StorageConnectionString");
             CloudStorageAccount acc = CloudStorageAccount.Parse(connectionstring);
